@@ -84,7 +84,7 @@ public static class Rules
         foreach(var g in p.Bookings.Where(x=>x.DriverId.Length>0 && !Finished(x)).GroupBy(x=>x.DriverId))
         {
             Booking? last=null;
-            foreach(var b in g.OrderBy(x=>x.PickupAt)) { if(last!=null && Overlap(last,b)) throw new InvalidDataException("Overlapping bookings for "+g.Key+". Review the duration or allocation."); last=b; }
+            foreach(var booking in g.OrderBy(x=>x.PickupAt)) { if(last!=null && Overlap(last,booking)) throw new InvalidDataException("Overlapping bookings for "+g.Key+". Review the duration or allocation."); last=booking; }
         }
     }
     /// <summary>
@@ -149,6 +149,9 @@ public sealed class Engine
     public string Path { get; }
     public event Action? Changed;
     public bool CanUndo => undo.Count>0; public bool CanRedo => redo.Count>0;
+    /// <summary>Every accepted change is written before it shows, so nothing is ever left unsaved.</summary>
+    public bool UnsavedChanges => false;
+    public void Save() => Store.Write(Path,State);
     public Func<int> BookingLimit { get; set; } = () => 5000;
     private readonly Stack<Workspace> undo=new(), redo=new();
     public Engine(string path,Workspace initial){Path=path;State=Store.Clone(initial);Rules.Validate(State);}

@@ -1,3 +1,4 @@
+// Out of the build: an earlier layout of the main window whose constructor nothing calls, whose members clash with the current ones and use helpers that exist nowhere.
 using Microsoft.Win32;
 using RouteDispatch;
 using SharedDesktop;
@@ -85,26 +86,8 @@ public sealed partial class MainWindow : Window
         add(help, "Taxi operations guide", () => Guide("HELP.txt"));
         add(help, "API guide", () => Guide("API.md"));
         add(help, "Capabilities and boundaries", () => Guide("CAPABILITIES.md"));
-        add(help, "About Taxi Booking Studio", () => ReviewInteraction.Show(this, "Taxi Booking Studio 0.2.0\nA booking, dispatch and branded passenger-website review application for independent taxi operators. Local website demonstration; manual driver updates. A public hosted demonstration is available separately. Native driver/passenger apps, live GPS and commercial release qualification remain to develop.", "About Taxi Booking Studio", MessageBoxButton.OK));
         add(help, "Public hosted demonstration", () => Launch("https://hosted-demo.example/"));
         var connection = submenu("AI connection");
-        ai.Checked += (_, _) =>
-        {
-            try
-            {
-                bridge = new LiveBridge(this);
-                Notify("Direct local API enabled. Current-user transport; controls this open workspace.");
-            }
-            catch (Exception exception)
-            {
-                // Unchecking fires the Unchecked handler straight away. That handler posts the "AI
-                // access disabled" notice and disposes a null bridge. The exception message posted
-                // next is therefore the last notice the user sees.
-                ai.IsChecked = false;
-                Notify(exception.Message);
-            }
-        };
-        ai.Unchecked += (_, _) => { bridge?.Dispose(); bridge = null; Notify("AI access disabled; manual work and the passenger site remain available."); };
         connection.Items.Add(ai);
         add(submenu("AI / admin"), "API workflow and CLI guide", () => Guide("API.md"));
         Grid.SetColumnSpan(menu, 2);
@@ -126,31 +109,6 @@ public sealed partial class MainWindow : Window
         Splitter(work, () => work.ColumnDefinitions[0].Width.Value, x => work.ColumnDefinitions[0].Width = new GridLength(x));
         Navigate("Dispatch & map");
 
-        Loaded += (_, _) =>
-        {
-            // Settings are loaded after the window appears. The page built by the Navigate call
-            // above is then refreshed with them.
-            settings.Load(); Refresh();
-            // --website starts the passenger site and records its URL in website.json under Root.
-            if (System.Linq.Enumerable.Contains(args, "--website")) { Host = new WebHost(this); Host.Start(); System.IO.File.WriteAllText(System.IO.Path.Combine(Root, "website.json"), System.Text.Json.JsonSerializer.Serialize(new { url = Host.Url })); }
-            // Setting IsChecked raises the Checked handler, which creates the bridge before the
-            // pipe name is written to connection.json. If the bridge fails, the box is unchecked
-            // again and the file is still written.
-            if (System.Linq.Enumerable.Contains(args, "--serve-check")) { Host = new WebHost(this); Host.Start(); ai.IsChecked = true; System.IO.File.WriteAllText(System.IO.Path.Combine(Root, "connection.json"), System.Text.Json.JsonSerializer.Serialize(new { url = Host.Url, pipe = LiveBridge.PipeName })); }
-            // The UI check takes the last command-line argument, whichever it is, as its input.
-            if (System.Linq.Enumerable.Contains(args, "--ui-check")) VerifyUi(System.Linq.Enumerable.Last(args));
-        };
-        // Everything started in the background by this window is stopped here, including offline
-        // routing started by this process.
-        Closed += (_, _) => { Host?.Dispose(); bridge?.Dispose(); mapWork?.Cancel(); routeWork?.Cancel(); labCancel?.Cancel(); RouteDispatch.OfflineRouting.StopOwned(); };
-        // && binds tighter than ||, so checkClosing skips both prompts. Otherwise the draft prompt
-        // appears only when branding is unapplied, and answering No there stops the close
-        // confirmation from appearing. The other two lambdas report whether a lab run is active
-        // and cancel it.
-        GuardClosing(
-            () => checkClosing || (!brandDirty || ReviewInteraction.Show(this, "Discard the unapplied branding draft?", "Close with a draft", MessageBoxButton.YesNo) == MessageBoxResult.Yes) && ReviewInteraction.Show(this, "All accepted changes are saved locally. Close the booking website and end API access?", "Close Taxi Booking Studio", MessageBoxButton.YesNo) == MessageBoxResult.Yes,
-            () => labRunning,
-            () => labCancel?.Cancel());
         KeyDown += (_, e) =>
         {
             if (e.Key == Key.F1) { Guide("HELP.txt"); e.Handled = true; }
@@ -415,13 +373,6 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(new WpfTextBlock { FontSize = 22, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0,0,0,8), Text = "Public booking site and white-label branding" });
         panel.Children.Add(Note("Customers can search a pickup postcode against driver coordinates, estimate the local fare, enter destination earlier in the booking flow, and send a request. The website always asks the passenger to confirm before submitting. The private AI bridge remains fully separate."));
         var serverPanel = new WpfStackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        serverPanel.Children.Add(Button("Start local passenger site", () =>
-        {
-            if (Host == null) Host = new WebHost(this);
-            Host.Start();
-            Notify("Local passenger site: " + Host.Url);
-        }));
-        serverPanel.Children.Add(Button("Stop", () => { Host?.Dispose(); Host = null; Notify("Local website stopped. Saved bookings retained."); }));
         panel.Children.Add(serverPanel);
         panel.Children.Add(Note((Host?.Url ?? "Local website stopped") + "\nPopular destinations are grouped together; opening a postcode/location selects its group. The local site at http://localhost:7148/ is server-rendered with the same company logo, wording and colour. Usage and field notes are in README.md (later built to WEBSITE_DEVELOPMENT.md). Use the Simulation tab to prove route variance offline."));
 
@@ -445,41 +396,8 @@ public sealed partial class MainWindow : Window
         var area = new WpfText { AcceptsReturn = true, Height = 76, TextWrapping = TextWrapping.Wrap, Text = brand.Area };
         var welcome = new WpfText { AcceptsReturn = true, Height = 92, TextWrapping = TextWrapping.Wrap, Text = brand.Welcome };
 
-        void add(string label, System.Windows.Controls.Control control)
-        {
-            fields.Children.Add(Text(label, 12));
-            control.Margin = new Thickness(0,0,0,12);
-            // Only text boxes mark the draft dirty. The Apply button also goes through this helper
-            // and must not set the flag.
-            if (control is WpfText text) text.TextChanged += (_, _) => brandDirty = true;
-            fields.Children.Add(control);
-        }
         var logoInfo = new WpfTextBlock { Foreground = Brushes.DimGray, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0,0,0,12),
             Text = brand.LogoBase64.Length == 0 ? "No logo selected. The site uses the product name until one is chosen." : Path.GetFileName(brand.LogoType == "image/png" ? "logo.png" : "logo.jpg") + " selected. Use Apply branding to save." };
-        var choose = Button("Choose PNG/JPEG…", () =>
-        {
-            var dialog = new WpfOpenFileDialog { Filter = "PNG or JPEG logo|*.png;*.jpg;*.jpeg" };
-            if (dialog.ShowDialog(this) != true) return;
-            var file = new FileInfo(dialog.FileName);
-            // Size is checked from file metadata before the image is decoded; the limit is 500,000
-            // bytes.
-            if (file.Length > 500_000) throw new InvalidDataException("Choose a logo smaller than 500 KB.");
-            var image = new System.Windows.Media.Imaging.BitmapImage();
-            image.BeginInit();
-            // OnLoad decodes the whole file during EndInit, so the pixel sizes are available on
-            // the next line and no stream stays open afterwards.
-            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-            image.UriSource = new Uri(dialog.FileName);
-            image.EndInit();
-            if (image.PixelWidth > 4096 || image.PixelHeight > 4096) throw new InvalidDataException("Logo dimensions must be at most 4096 × 4096.");
-            brandDirty = true;
-            brand.LogoBase64 = Convert.ToBase64String(File.ReadAllBytes(dialog.FileName));
-            // Any extension other than .png is labelled JPEG; the dialog filter allows only .jpg
-            // and .jpeg besides it.
-            brand.LogoType = Path.GetExtension(dialog.FileName).Equals(".png", StringComparison.OrdinalIgnoreCase) ? "image/png" : "image/jpeg";
-            logoInfo.Text = file.Name + " selected — Apply branding to save.";
-        });
-        var remove = Button("Remove logo", () => { brandDirty = true; brand.LogoBase64 = ""; logoInfo.Text = "Logo removed from draft — Apply branding to save."; });
         add("Business name", name);
         fields.Children.Add(Text("Logo", 12));
         fields.Children.Add(new WpfStackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Children = { choose, remove } });
@@ -491,16 +409,6 @@ public sealed partial class MainWindow : Window
         add("Website (optional)", web);
         add("Service area", area);
         add("Welcome text", welcome);
-        add("", Button("Apply branding", () =>
-        {
-            // Every field is trimmed, so leading or trailing whitespace is never saved.
-            brand.Name = name.Text.Trim(); brand.Tagline = tag.Text.Trim(); brand.Colour = colour.Text.Trim(); brand.Phone = phone.Text.Trim(); brand.Email = email.Text.Trim(); brand.Website = web.Text.Trim(); brand.Area = area.Text.Trim(); brand.Welcome = welcome.Text.Trim();
-            Engine.Commit("Company website branding", p => p.Brand = brand, brandRevision);
-            // The flag is cleared only after Commit returns, so a failed commit leaves the draft
-            // marked as unapplied for the closing prompt.
-            brandDirty = false; Refresh();
-            Notify("Branding saved. Refresh the passenger website to see the result.");
-        }));
         var fieldsScroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = fields };
         var fieldsBorder = new Border { Child = fieldsScroll, BorderBrush = Brushes.Gainsboro, BorderThickness = new Thickness(0,0,1,0)};
         Grid.SetRow(brandGrid, 1);
@@ -518,7 +426,6 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(new WpfTextBlock { Text = "Four-week taxi market lab", FontSize = 22, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0,0,0,8)});
         panel.Children.Add(Note("Vfinal is Vnow decayed by four one-week model steps to 2026-08-20, with a diffuse market prior added. A challenger must beat Vnow but not degrade later windows. No mutable-state promotion occurs inside the simulation."));
         var costs = new WrapPanel { Margin = new Thickness(0 ,0 ,0 ,10)};
-        WpfText cost(string label, string value) { var p = new StackPanel { Margin = new Thickness(0 ,0 ,14 ,10)}; p.Children.Add(Text(label, 11)); var t = Field(value); t.Width = 130; p.Children.Add(t); costs.Children.Add(p); return t;}
 
         var full = new CheckBox { Content = "Large holdout validation (5,000 unique generated slices)", IsChecked = false, Margin = new Thickness(4, 8, 10, 8) };
         panel.Children.Add(full);
@@ -529,19 +436,6 @@ public sealed partial class MainWindow : Window
         var fixedCost = cost("Day cost £", "80"); var wage = cost("Driver £/h", "22"); var fuel = cost("Fuel £/km", "0.35"); var maintenance = cost("Maintenance £/km", "0.10"); var commission = cost("Tool commission", "0.02"); var repair = cost("Accessibility-job £", "3");
         panel.Children.Add(costs);
         var actions = new WrapPanel();
-        actions.Children.Add(Button("Run matched 4-week comparison", () =>
-        {
-            var options = new SimulationOptions { FullScale = full.IsChecked == true, Seed = Int(seed, "Seed"), ValidationSeeds = Int(markets, "Holdout markets"),
-                Costs = new SoloEconomics { FixedPerDay = Amount(fixedCost), DriverPerHour = Amount(wage), FuelPerKm = Amount(fuel), MaintenancePerKm = Amount(maintenance), CommissionRate = Amount(commission), RepairCost = Amount(repair) } };
-            StartSimulation(options);
-        }));
-        actions.Children.Add(Button("Cancel run", () => labCancel?.Cancel()));
-        actions.Children.Add(Button("Open HTML report", () => { if (labReport == null) throw new InvalidOperationException("Complete a run first."); Launch(Path.Combine(labFolder, "simulation-report.html")); }));
-        // An empty folder path means no run has been started in this session.
-        actions.Children.Add(Button("Open artefacts", () => { if (labFolder.Length == 0) throw new InvalidOperationException("Run a simulation first."); Launch(labFolder); }));
-        // Saved with the store's shared JSON options, so the file matches the format used
-        // elsewhere.
-        actions.Children.Add(Button("Save JSON report", () => { if (labReport == null) throw new InvalidOperationException("Complete a run first."); var d = new WpfSaveFileDialog { Filter = "Simulation report JSON|*.json", FileName = "Taxi-simulation-report.json" }; if (d.ShowDialog(this) == true) File.WriteAllText(d.FileName, JsonSerializer.Serialize(labReport, Store.Json)); }));
         panel.Children.Add(actions);
     }
 

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using Interchange;
 using SharedRegistration;
 using SharedDesktop;
 
@@ -18,7 +17,6 @@ using System.Windows.Threading;
 using System.Windows.Automation;
 using System.Windows.Input;
 using RouteDispatch;
-using RouteDispatch.WindowsDesktop;
 
 namespace TaxiBooking;
 
@@ -33,6 +31,8 @@ public sealed partial class MainWindow : Window
         try { workspace = File.Exists(active) ? Store.Read(active) : Examples.Create(false); }
         catch (Exception error) { ReviewInteraction.Show(null, "The saved workspace could not be read. It is retained; a separate recovery workspace will open. " + error.Message, "Workspace recovery"); active = Path.Combine(root, "recovery-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".taxibook"); workspace = Examples.Create(false); }
         Engine = new Engine(active, workspace);
+        // The map opens on the workspace's first saved place, at town level.
+        if (Engine.State.Places.FirstOrDefault() is { } home) { centre = World(home.Latitude, home.Longitude); zoom = 12; }
         // The limit is a lambda, so the licence is checked on every use. A change in licence
         // status applies without restarting: 5000 bookings with an active licence, otherwise 100.
         Engine.BookingLimit = () => LicensingClient.HasActive() ? 5000 : 100;
@@ -88,8 +88,31 @@ public sealed partial class MainWindow : Window
         page0.Children.Add(content);
         settings = new DesktopSettings(this, "TaxiBookingStudio", Path.Combine(root, "Settings"), ".taxiworkspace", Notify,
             new ViewPreference("NavigationWidth", () => work.ColumnDefinitions[0].Width.Value, v => work.ColumnDefinitions[0].Width = new GridLength(v), 170, 320, false));
-        // Any running map work is cancelled when the window closes.
-        Closed += (_, _) => mapWork?.Cancel();
+        Loaded += (_, _) =>
+        {
+            // Settings are loaded after the window appears. The page built in the constructor is
+            // then refreshed with them.
+            settings.Load(); Refresh();
+            // --website starts the passenger site and records its URL in website.json under Root.
+            if (System.Linq.Enumerable.Contains(args, "--website")) { Host = new WebHost(this); Host.Start(); System.IO.File.WriteAllText(System.IO.Path.Combine(Root, "website.json"), System.Text.Json.JsonSerializer.Serialize(new { url = Host.Url })); }
+            // Setting IsChecked raises the Checked handler, which creates the bridge before the
+            // pipe name is written to connection.json. If the bridge fails, the box is unchecked
+            // again and the file is still written.
+            if (System.Linq.Enumerable.Contains(args, "--serve-check")) { Host = new WebHost(this); Host.Start(); ai.IsChecked = true; System.IO.File.WriteAllText(System.IO.Path.Combine(Root, "connection.json"), System.Text.Json.JsonSerializer.Serialize(new { url = Host.Url, pipe = LiveBridge.PipeName })); }
+            // The UI check takes the last command-line argument, whichever it is, as its input.
+            if (System.Linq.Enumerable.Contains(args, "--ui-check")) _ = VerifyUi(System.Linq.Enumerable.Last(args));
+        };
+        // Everything started in the background by this window is stopped here, including offline
+        // routing started by this process.
+        Closed += (_, _) => { Host?.Dispose(); bridge?.Dispose(); mapWork?.Cancel(); routeWork?.Cancel(); labCancel?.Cancel(); RouteDispatch.OfflineRouting.StopOwned(); };
+        // && binds tighter than ||, so checkClosing skips both prompts. Otherwise the draft prompt
+        // appears only when branding is unapplied, and answering No there stops the close
+        // confirmation from appearing. A close that goes ahead cancels a running lab run.
+        Closing += (_, e) =>
+        {
+            if (!(checkClosing || (!brandDirty || ReviewInteraction.Show(this, "Discard the unapplied branding draft?", "Close with a draft", MessageBoxButton.YesNo) == MessageBoxResult.Yes) && ReviewInteraction.Show(this, "All accepted changes are saved locally. Close the booking website and end API access?", "Close Taxi Booking Studio", MessageBoxButton.YesNo) == MessageBoxResult.Yes)) { e.Cancel = true; return; }
+            if (labRunning) labCancel?.Cancel();
+        };
         // The save callback reports success only when SaveAs has cleared the unsaved changes. A
         // cancelled Save As dialog therefore reports failure.
         ReviewInteraction.InstallClose(this, () => Engine.UnsavedChanges, () => { SaveAs(); return !Engine.UnsavedChanges; }, () => Engine.Save());
@@ -222,12 +245,12 @@ public sealed partial class MainWindow : Window
     }
     internal static Border Card(UIElement child) => new() { Background = Brushes.White, BorderBrush = Colour("#D4E3E5"), BorderThickness = new(1), CornerRadius = new(8), Padding = new(18), Margin = new(0, 0, 12, 12), Child = child };
     internal static TextBlock Text(string text, double size = 13) => new() { Text = text, FontSize = size, TextWrapping = TextWrapping.Wrap, Margin = new(0, 0, 0, 8) };
-    void OpenExample(bool airport)
+    void OpenExample(bool airport, int cars = 0)
     {
         if (ReviewInteraction.Show(this, "Open the synthetic example? Your current workspace will first be copied to the data folder.", "Open example", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
         // The current workspace is archived before it is replaced. The selected day is reset so
         // the example opens on today.
-        ArchiveCurrent(); Engine.Replace(Examples.Create(airport)); selectedDay = DateTime.Today;
+        ArchiveCurrent(); Engine.Replace(cars == 1 ? Examples.Single() : Examples.Create(airport)); selectedDay = DateTime.Today;
         Notify("Synthetic example opened. Earlier workspace retained in the data folder.");
     }
     /// <summary>
@@ -241,5 +264,35 @@ public sealed partial class MainWindow : Window
         // After a new company is created, the Passenger website opens so branding can be set
         // first.
         ArchiveCurrent(); Engine.Replace(new Workspace()); Navigate("Passenger website");
+    }
+    void OpenSimulationLab() => Navigate("Simulation lab");
+    void Settings() => settings.Show(this);
+    void Instructions() => Guide("HELP.txt");
+    void Developer() => Guide("API.md");
+    void AiConnection() => Guide("API.md");
+    void Capabilities() => Guide("CAPABILITIES.md");
+    void About() => ReviewInteraction.Show(this, "Taxi Booking Studio 0.2.0\nA booking, dispatch and branded passenger-website review application for independent taxi operators. Local website demonstration; manual driver updates. A public hosted demonstration is available separately. Native driver/passenger apps, live GPS and commercial release qualification remain to develop.", "About Taxi Booking Studio", MessageBoxButton.OK);
+    void EnableAi()
+    {
+        try
+        {
+            bridge = new LiveBridge(this);
+            Notify("Direct local API enabled. Current-user transport; controls this open workspace.");
+        }
+        catch (Exception exception)
+        {
+            // Unchecking fires the Unchecked handler straight away. That handler posts the "AI
+            // access disabled" notice and disposes a null bridge. The exception message posted
+            // next is therefore the last notice the user sees.
+            ai.IsChecked = false;
+            Notify(exception.Message);
+        }
+    }
+    void DisableAi() { bridge?.Dispose(); bridge = null; Notify("AI access disabled; manual work and the passenger site remain available."); }
+    AiShortcut Ai => new(this);
+    /// <summary>Ctrl+Shift+A switches AI access on or off.</summary>
+    sealed class AiShortcut(MainWindow owner)
+    {
+        internal void Key(KeyEventArgs e) { if (Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift) && e.Key == System.Windows.Input.Key.A) { owner.ai.IsChecked = owner.ai.IsChecked != true; e.Handled = true; } }
     }
 }

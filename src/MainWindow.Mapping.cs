@@ -59,6 +59,9 @@ public partial class MainWindow
         Host ??= new WebHost(this); Host.Start(); Launch(Host.Url);
         Notify("Passenger website running locally at " + Host.Url + " · keep this program open. No public hosting.");
     }
+    private void NewBooking() => EditBooking();
+    private void Confirm() => ChangeStatus("Confirmed");
+    private void CancelRoute() => routeWork?.Cancel();
     private static HttpClient TileClient()
     { var c = new HttpClient { Timeout = TimeSpan.FromSeconds(15) }; c.DefaultRequestHeaders.UserAgent.ParseAdd("TaxiBookingStudio/0.1.0 (team@contact.example)"); return c; }
 
@@ -83,7 +86,7 @@ public partial class MainWindow
         tools.Children.Add(B("Fit selected", () => FitMap(true)));
         tools.Children.Add(B("Clear route", () => { routePreview = null; DrawMap(); }));
         var postcode = Field(""); postcode.Width = 110; postcode.Margin = new Thickness(0, 0, 7, 6); postcode.ToolTip = "Enter a full UK postcode. Only the postcode is sent to postcodes.io; review the entrance.";
-        tools.Children.Add(postcode); tools.Children.Add(B("Find postcode", FindPostcode));
+        tools.Children.Add(postcode); tools.Children.Add(B("Find postcode", () => FindPostcode(postcode.Text)));
         var work = ((StackPanel)page.Children[0]); work.Children.Add(tools);
         mapInfo = Text("Right-click the map to place the selected pickup/destination or save a location. Drag to pan; wheel to zoom.", 12);
         work.Children.Add(mapInfo);
@@ -113,10 +116,12 @@ public partial class MainWindow
         var menu = new ContextMenu(); map.ContextMenu = menu; map.ContextMenuOpening += (_, e) =>
         {
             menu.Items.Clear(); var at = Location(System.Windows.Input.Mouse.GetPosition(map));
+            // The point is taken here, while the menu opens, so each item acts on the right-clicked spot.
+            MenuItem Item(string header, bool destination, Action? action = null) { var item = new MenuItem { Header = header }; item.Click += (_, _) => Run(action ?? (() => SetPin(!destination, at))); return item; }
             menu.Items.Add(Item($"Add booking pickup here ({at.Latitude:0.00000}, {at.Longitude:0.00000})", false));
             menu.Items.Add(Item("Add booking destination here", true));
-            menu.Items.Add(Item("Last saved location here…", false, () => { new StagingLocation(this) { Lat = at.Latitude, Lon = at.Longitude }.Show(); }));
-            e.Handled = selectedDay == DateTime.Today && at.Latitude is >= 49.8 and <= 60.9 && at.Longitude is >= -8.7 and <= 1.8;
+            menu.Items.Add(Item("Last saved location here…", false, () => SavePlace(at)));
+            e.Handled = !(selectedDay == DateTime.Today && at.Latitude is >= 49.8 and <= 60.9 && at.Longitude is >= -8.7 and <= 1.8);
         };
         ShowBookingDetail();
         return page;

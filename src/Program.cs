@@ -18,14 +18,14 @@ public sealed partial class MainWindow : Window
     internal Engine Engine; internal string Root; internal WebHost Host; private LiveBridge bridge; private DesktopSettings settings;
     private readonly DockPanel main = new(); private readonly ContentControl content = new(); private readonly StackPanel navigation = new();
     private readonly TextBlock status = new(), company = new(), subtitle = new(); internal string PageName = "dashboard"; internal string? SelectedId;
-    private DateTime selectedDay = DateTime.Today; private string searchText = ""; private string statusFilter = "All"; internal DataGrid jobsGrid = null!;
-    internal bool CheckFailed; internal bool UiTesting; private bool brandDirty; private readonly CheckBox ai = new();
+    private DateTime selectedDay = DateTime.Today; private string searchText = ""; private string statusFilter = "All statuses"; internal DataGrid jobsGrid = null!;
+    internal bool CheckFailed; internal bool UiTesting; private bool brandDirty; private readonly CheckBox ai = new() { Content = "AI access" };
     private Canvas map; private Point centre; private double zoom; private Point? pan;
     private CancellationTokenSource mapWork; private CancellationTokenSource routeWork; private int drawGeneration; private bool routing;
-    private string mapBackground; private Task mapImageTask; private RouteDispatch.Node foundLocation; private RoutePreview routePreview;
+    private string mapBackground = "Street map — online"; private Task mapImageTask; private RouteDispatch.Node foundLocation; private RoutePreview routePreview;
     private TextBlock mapInfo; private TextBlock routeText; private ProgressBar routeProgress;
-    private readonly Dictionary<string, BitmapSource> imageCache;
-    private CancellationTokenSource labCancel; private bool labRunning; private string labFolder; private string labStatus; private string labOperation;
+    private readonly Dictionary<string, BitmapSource> imageCache = new();
+    private CancellationTokenSource labCancel; private bool labRunning; private string labFolder = ""; private string labStatus = "No simulation run yet in this session."; private string labOperation;
     private SimulationReport labReport; private UIElement labPage; private TextBlock labMessage; private ProgressBar labProgress;
     private DataGrid fleetResults; private DataGrid soloResults; private bool checkClosing;
     private void SuggestAllocations()

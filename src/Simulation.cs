@@ -64,7 +64,7 @@ public sealed class SimulationStore : IDisposable
     /// Does nothing to the database when no transaction is open. It always resets the batch count.
     /// </summary>
     public void Flush() { tx?.Commit(); tx?.Dispose(); tx = null; insert.Transaction = null; batch = 0; }
-    public (long rows,long assigned,long fare,long cost,long overlaps) Audit(string run)
+    public (long Quotes,long Assigned,long Turnover,long VariableCost,long Overlaps) Audit(string run)
     {
         // Flushes first so the counts include pending rows. SUM(result='Assigned') counts matching
         // rows as 1. COALESCE turns the NULL sums from an empty run into 0.

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace TaxiBooking;
 
 public static class SoloSimulation
@@ -201,7 +203,7 @@ public static class SoloSimulation
         report.SelectedPolicy=report.Training.Where(x=>x.Policy!="First available").OrderByDescending(x=>x.EconomicProfit).First().Policy;
         report.SelectedCashPolicy=report.Training.OrderByDescending(x=>x.CashSurplus).First().Policy;
         var changes = new List<decimal>();var cashChanges=new List<decimal>();
-        var comparisonSelected = new List<SoloDay>(), comparisonFirst = new List<SoloDay>(), comparisonCash = new List<SoloDay>();
+        List<SoloDay> comparisonSelected = new(), comparisonFirst = new(), comparisonCash = new();
         for (var i = 0; i < validationSeeds; i++)
         {
             token.ThrowIfCancellationRequested();

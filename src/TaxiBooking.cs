@@ -24,7 +24,7 @@ public sealed class ResourceCalendar
     public List<(double Start, double End, string Reason)> Blocks { get; } = new();
     private readonly HashSet<string> ids = new();
 
-    public string? Check(DispatchSlot job, int passengers, bool accessible)
+    public string? Check(DispatchSlot job, int passengers = 1, bool accessible = false)
     {
         // Runs first because NaN makes every later comparison false and would let the job through.
         if (!double.IsFinite(job.Start) || !double.IsFinite(job.End) || job.End <= job.Start) return "Invalid job time";
@@ -50,7 +50,7 @@ public sealed class ResourceCalendar
         if (job.Drop is DispatchPoint r && after?.Pickup is DispatchPoint s && job.End + Travel(r, s) > after.Start + 1e-5) return "Insufficient travel time to next pickup";
         return null;
     }
-    public void Reserve(DispatchSlot job, int passengers, bool accessible)
+    public void Reserve(DispatchSlot job, int passengers, bool accessible = false)
     {
         // Check runs again here, so nothing Check refuses is ever inserted.
         string? reason = Check(job, passengers, accessible); if (reason is not null) throw new InvalidOperationException(reason);
@@ -239,7 +239,7 @@ public static class SchedulingChecks
             // 3,000,000,000 is above Int32.MaxValue of 2,147,483,647.
             ok(s.Add(runId, 1, "d", job, "Assigned", "", 3_000_000_000, 1, 0, false), "64-bit money accepted above Int32");
             ok(!s.Add(runId, 1, "d", job, "Assigned", "", 3_000_000_000, 1, 0, false), "Persistent repeated receipt ignored");
-            var audit = s.Audit(runId); ok(audit.Rows == 1 && audit.Money == 3_000_000_000 && audit.Violations == 0, "Persistent retry/large money/count audit exact");
+            var audit = s.Audit(runId); ok(audit.Quotes == 1 && audit.Turnover == 3_000_000_000 && audit.Overlaps == 0, "Persistent retry/large money/count audit exact");
             s.Finish(runId, 1, 1, "Completed");
         }
         using (var con = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + dbPath)) { con.Open(); using var cmd = con.CreateCommand(); cmd.CommandText = "SELECT state FROM runs WHERE id=$id"; cmd.Parameters.AddWithValue("$id", runId); ok((string?)cmd.ExecuteScalar() == "Completed", "Completed state durable after reopen"); }
@@ -278,3 +278,19 @@ public static class SchedulingChecks
         File.WriteAllText(Path.Combine(folder, "scheduling-checks.json"), System.Text.Json.JsonSerializer.Serialize(new { checks = checks.Count, randomReferenceComparisons = decisions, results = checks }, Store.Json));
     }
 }
+
+/// <summary>A dated block when a driver or vehicle cannot work.</summary>
+public sealed class UnavailablePeriod
+{
+    public DateTime Start { get; set; }
+    public DateTime End { get; set; }
+    public string Reason { get; set; } = "";
+}
+
+public readonly record struct DispatchPoint(double Latitude, double Longitude);
+
+/// <summary>One job on a calendar: Start and End in minutes, with its pins where known.</summary>
+public sealed record DispatchSlot(string Id, double Start, double End, DispatchPoint? Pickup, DispatchPoint? Drop);
+
+/// <summary>A road route and its quote, valid only for the booking and revision it was calculated for.</summary>
+public sealed record RoutePreview(string BookingId, int Revision, RouteDispatch.RouteLeg Leg, decimal Fare);
