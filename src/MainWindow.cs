@@ -78,7 +78,7 @@ public sealed partial class MainWindow{
  Navigate("Bookings");js(jobsGrid.Items.Count==Engine.State.Bookings.Count,"Actual bookings grid shows example records");
  // Needs a booking with id TX-00002 in the example data. The 600 ms wait lets the larger layout
  // settle before the route is calculated.
- Width=1480;Height=930;Navigate("Dispatch & map");await Task.Delay(600);SelectedId="TX-00002";Refresh();await CalculateRoute();
+ Width=1480;Height=930;Navigate("Dispatch & map");await Task.Delay(600);SelectedId="TX-00002";Refresh();UpdateLayout();await CalculateRoute();
  js(routePreview!=null&&routePreview.Leg.Km>1&&routePreview.Leg.Geometry.Count>2,"Actual installed UK road route geometry");
  // This relies on the previous check having thrown if routePreview were null.
  js(routePreview.Fare>0,"Road-distance fare quote");
