@@ -54,7 +54,7 @@ public sealed partial class MainWindow : Window
  /// nearest to the booking by Dist. The first entry is preselected when the list is not empty.
  /// </summary>
  void AssignDialog(){var b=Selected();var drivers=Engine.State.Drivers.OrderBy(d=>!d.OnDuty).ThenBy(d=>Dist(b,d)).ToArray();var choices=new ComboBox{ItemsSource=drivers,SelectedIndex=drivers.Length>0?0:-1,MinHeight=34};var detail=Text("",13);
-  void Describe(){var x=(Driver?)choices.SelectedItem;var v=x==null?null:Engine.State.Vehicles.First(v=>v.Id==x.VehicleId);detail.Text=x==null?"":v!.Description+(v.Accessible?" · accessible":"")+(x.OnDuty?" · on duty":" · off duty — allocation will be rejected");}
+  void Describe(){var x=(Driver?)choices.SelectedItem;var v=x==null?null:Engine.State.Vehicles.First(c=>c.Id==x.VehicleId);detail.Text=x==null?"":v!.Description+(v.Accessible?" · accessible":"")+(x.OnDuty?" · on duty":" · off duty — allocation will be rejected");}
   // Describe runs once here so the detail text matches the preselected driver before any selection
   // change happens.
   choices.SelectionChanged+=(_,_)=>Describe();Describe();
