@@ -58,10 +58,10 @@ public static class Verification
             ok(back.Count == bookings.Count && back.Zip(bookings).All(x => x.First.Id == x.Second.Id && x.First.PickupAt == x.Second.PickupAt && x.First.Customer == x.Second.Customer && x.First.Fare == x.Second.Fare && x.First.Account == x.Second.Account && x.First.DropLat == x.Second.DropLat && x.First.Status == "Requested"), "Booking export and import through " + Path.GetExtension(file));
         }
 
-        var day = Examples.Create(false); var proposal = AllocationPlanning.Propose(day, DateTime.Today);
+        var day = Examples.Create(false); var confirmed = day.Bookings.Count(b => b.Status == "Confirmed"); var proposal = AllocationPlanning.Propose(day, DateTime.Today);
         foreach (var a in proposal.Allocations) Rules.Assign(day, a.BookingId, a.DriverId);
         Rules.Validate(day);
-        ok(proposal.Allocations.Count > 0 && proposal.Allocations.Count + proposal.Held.Count == Examples.Create(false).Bookings.Count(b => b.Status == "Confirmed"), "Allocation planning covers the example day and its proposal applies");
+        ok(proposal.Allocations.Count > 0 && proposal.Allocations.Count + proposal.Held.Count == confirmed, "Allocation planning covers the example day and its proposal applies");
 
         File.WriteAllText(Path.Combine(folder, "verification.json"), JsonSerializer.Serialize(new { checks = checks.Count, results = checks }, Store.Json));
     }
