@@ -166,7 +166,7 @@ public sealed class Engine
         if(next.Bookings.Count>State.Bookings.Count && next.Bookings.Count>BookingLimit()) throw new InvalidOperationException("Reduced mode allows 100 bookings per workspace. Existing work remains available; start a trial or check Registration & trials for higher capacity.");
         // Validation and saving happen before State is replaced, so a failed check or write leaves
         // both the file and the in-memory project unchanged.
-        next.Revision=State.Revision+1; next.History.Add(new(){Action=action,Detail="Revision "+next.Revision}); Rules.Validate(next); Store.Write(Path,next);
+        next.Revision=State.Revision+1; next.History.Add(new(){Action=action,Detail="Revision "+next.Revision}); TrimLog(next); Rules.Validate(next); Store.Write(Path,next);
         // Website bookings clear both stacks, so no undo can later remove a booking a customer
         // already received; local edits push the prior state and drop redo.
         if(external) {undo.Clear();redo.Clear();} else {undo.Push(State);Trim(undo);redo.Clear();}
@@ -180,13 +180,15 @@ public sealed class Engine
         var kept=history.Take(20).Reverse().ToArray(); history.Clear();
         foreach(var item in kept) history.Push(item);
     }
+    /// <summary>The log keeps its newest 20,000 entries, the most Rules.Validate accepts.</summary>
+    static void TrimLog(Workspace p) { if(p.History.Count>20000) p.History.RemoveRange(0,p.History.Count-20000); }
     public void Undo(){ if(!CanUndo) throw new InvalidOperationException("Nothing to undo. Incoming website bookings and project changes establish a new history boundary."); Restore(undo,redo,"Undo"); }
     public void Redo(){ if(!CanRedo) throw new InvalidOperationException("Nothing to redo."); Restore(redo,undo,"Redo"); }
     void Restore(Stack<Workspace> source,Stack<Workspace> target,string action)
     {
         // The snapshot's content comes back, but the revision keeps rising and the history log is
         // taken from the current state, so undo never erases the log.
-        var next=Store.Clone(source.Peek()); next.Revision=State.Revision+1; next.History=Store.Clone(State.History); next.History.Add(new(){Action=action,Detail="Revision "+next.Revision});
+        var next=Store.Clone(source.Peek()); next.Revision=State.Revision+1; next.History=Store.Clone(State.History); next.History.Add(new(){Action=action,Detail="Revision "+next.Revision}); TrimLog(next);
         // The write comes before the stacks move, so a failed save keeps undo and redo as they
         // were.
         Store.Write(Path,next); source.Pop(); target.Push(State); Trim(target); State=next; Changed?.Invoke();
