@@ -18,21 +18,23 @@ public sealed class SimulationStore : IDisposable
     SqliteTransaction? tx;
     readonly SqliteCommand insert;
     int batch;
+    readonly string run;
     public string Path { get; }
     public long Duplicates { get; private set; }
     public long Written { get; private set; }
     public SimulationStore(string path, string runId)
     {
         // The path must include a directory part, because GetDirectoryName is dereferenced.
-        Path = path; Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
-        db = new("Data Source=" + path); db.Open();
+        Path = path; run = runId; Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+        db = new("Data Source=" + path); db.Open(); try {
         // WAL with synchronous=FULL makes each commit durable. The runs row is a plain INSERT on a
         // primary key, so each runId can be used only once per database file.
-        using var c = db.CreateCommand(); c.CommandText = "PRAGMA journal_mode=WAL; PRAGMA synchronous=FULL; CREATE TABLE IF NOT EXISTS runs(id TEXT PRIMARY KEY,state TEXT,expected INTEGER,processed INTEGER); CREATE TABLE IF NOT EXISTS events(run TEXT NOT NULL,seq INTEGER NOT NULL,driver TEXT NOT NULL,start REAL,end REAL,fromLat REAL,fromLon REAL,toLat REAL,toLon REAL,result TEXT NOT NULL,reason TEXT NOT NULL,fare INTEGER NOT NULL,cost INTEGER NOT NULL,people INTEGER NOT NULL,accessible INTEGER NOT NULL,PRIMARY KEY(run,seq)); CREATE TABLE IF NOT EXISTS resources(driver TEXT PRIMARY KEY,vehicle TEXT,seats INTEGER,accessible INTEGER,onDuty INTEGER,available INTEGER,lat REAL,lon REAL); CREATE TABLE IF NOT EXISTS blocks(driver TEXT,start REAL,end REAL,reason TEXT); INSERT INTO runs VALUES($id,'Running',0,0);"; c.Parameters.AddWithValue("$id", runId); c.ExecuteNonQuery();
+        using var c = db.CreateCommand(); c.CommandText = "PRAGMA journal_mode=WAL; PRAGMA synchronous=FULL; CREATE TABLE IF NOT EXISTS runs(id TEXT PRIMARY KEY,state TEXT,expected INTEGER,processed INTEGER); CREATE TABLE IF NOT EXISTS events(run TEXT NOT NULL,seq INTEGER NOT NULL,driver TEXT NOT NULL,start REAL,end REAL,fromLat REAL,fromLon REAL,toLat REAL,toLon REAL,result TEXT NOT NULL,reason TEXT NOT NULL,fare INTEGER NOT NULL,cost INTEGER NOT NULL,people INTEGER NOT NULL,accessible INTEGER NOT NULL,PRIMARY KEY(run,seq)); CREATE TABLE IF NOT EXISTS resources(run TEXT NOT NULL,driver TEXT NOT NULL,vehicle TEXT,seats INTEGER,accessible INTEGER,onDuty INTEGER,available INTEGER,lat REAL,lon REAL,PRIMARY KEY(run,driver)); CREATE TABLE IF NOT EXISTS blocks(run TEXT,driver TEXT,start REAL,end REAL,reason TEXT); INSERT INTO runs VALUES($id,'Running',0,0);"; c.Parameters.AddWithValue("$id", runId); c.ExecuteNonQuery();
         // VALUES has no column list, so the parameter order must match the events column order.
         // The parameters are created once and the command is prepared, so each Add only rebinds
         // values.
         insert = db.CreateCommand(); insert.CommandText = "INSERT OR IGNORE INTO events VALUES($run,$seq,$driver,$start,$end,$fromLat,$fromLon,$toLat,$toLon,$result,$reason,$fare,$cost,$people,$accessible)"; foreach (string p in new[] { "run", "seq", "driver", "start", "end", "fromLat", "fromLon", "toLat", "toLon", "result", "reason", "fare", "cost", "people", "accessible" }) insert.Parameters.Add(new SqliteParameter("$" + p, (object?)null)); insert.Prepare();
+        } catch { db.Dispose(); throw; }
     }
     public bool Add(string run, int seq, string driver, DispatchSlot slot, string result, string reason, long fare, long cost, int people = 0, bool accessible = false)
     {
@@ -54,10 +56,10 @@ public sealed class SimulationStore : IDisposable
     public void Resource(ResourceCalendar r)
     {
         tx ??= db.BeginTransaction(); insert.Transaction = tx;
-        using var c = db.CreateCommand(); c.Transaction = tx; c.CommandText = "INSERT INTO resources VALUES($d,$v,$s,$a,$o,$r,$lat,$lon)"; c.Parameters.AddWithValue("$d", r.DriverId); c.Parameters.AddWithValue("$v", r.VehicleId); c.Parameters.AddWithValue("$s", r.Seats); c.Parameters.AddWithValue("$a", r.Accessible ? 1 : 0); c.Parameters.AddWithValue("$o", r.OnDuty ? 1 : 0); c.Parameters.AddWithValue("$r", r.VehicleAvailable ? 1 : 0); c.Parameters.AddWithValue("$lat", r.Position.Latitude); c.Parameters.AddWithValue("$lon", r.Position.Longitude); c.ExecuteNonQuery();
+        using var c = db.CreateCommand(); c.Transaction = tx; c.CommandText = "INSERT INTO resources VALUES($run,$d,$v,$s,$a,$o,$r,$lat,$lon)"; c.Parameters.AddWithValue("$run", run); c.Parameters.AddWithValue("$d", r.DriverId); c.Parameters.AddWithValue("$v", r.VehicleId); c.Parameters.AddWithValue("$s", r.Seats); c.Parameters.AddWithValue("$a", r.Accessible ? 1 : 0); c.Parameters.AddWithValue("$o", r.OnDuty ? 1 : 0); c.Parameters.AddWithValue("$r", r.VehicleAvailable ? 1 : 0); c.Parameters.AddWithValue("$lat", r.Position.Latitude); c.Parameters.AddWithValue("$lon", r.Position.Longitude); c.ExecuteNonQuery();
         // The block parameters are removed after each row, so the next AddWithValue does not add a
-        // second parameter with the same name. $d stays bound to this driver for every block row.
-        foreach (var b in r.Blocks) { c.CommandText="INSERT INTO blocks VALUES($d,$start,$end,$reason)"; c.Parameters.AddWithValue("$start",b.Start); c.Parameters.AddWithValue("$end",b.End); c.Parameters.AddWithValue("$reason",b.Reason); c.ExecuteNonQuery(); c.Parameters.RemoveAt("$start"); c.Parameters.RemoveAt("$end"); c.Parameters.RemoveAt("$reason"); }
+        // second parameter with the same name. $run and $d stay bound for every block row.
+        foreach (var b in r.Blocks) { c.CommandText="INSERT INTO blocks VALUES($run,$d,$start,$end,$reason)"; c.Parameters.AddWithValue("$start",b.Start); c.Parameters.AddWithValue("$end",b.End); c.Parameters.AddWithValue("$reason",b.Reason); c.ExecuteNonQuery(); c.Parameters.RemoveAt("$start"); c.Parameters.RemoveAt("$end"); c.Parameters.RemoveAt("$reason"); }
         if (++batch >= 4096) Flush();
     }
     /// <summary>

@@ -49,4 +49,26 @@ public class SimulationJobTests(QuickRun run) : IClassFixture<QuickRun>
         Assert.Equal("Completed", Read(folder).Status);
         Assert.Equal(run.Report.Solo.SelectedCashPolicy, Read(folder).Solo.SelectedCashPolicy);
     }
+
+    /// <summary>Runs that share one database file keep their own driver calendars and blocks.</summary>
+    [Fact]
+    public void SecondRunInTheSameFileStoresItsOwnCalendars()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("taxi-store-").FullName, "runs.sqlite");
+        foreach (var id in new[] { "first", "second" })
+        {
+            using var store = new SimulationStore(path, id);
+            var calendar = new ResourceCalendar { DriverId = "D0", VehicleId = "V0" };
+            calendar.Blocks.Add((540, 720, "Driver absence"));
+            store.Resource(calendar);
+            store.Finish(id, 0, 0, "Completed");
+        }
+        using var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + path);
+        db.Open();
+        using var count = db.CreateCommand();
+        count.CommandText = "SELECT (SELECT COUNT(*) FROM resources WHERE run='first'), (SELECT COUNT(*) FROM blocks WHERE run='second')";
+        using var row = count.ExecuteReader();
+        row.Read();
+        Assert.Equal((1L, 1L), (row.GetInt64(0), row.GetInt64(1)));
+    }
 }
