@@ -18,14 +18,14 @@ public sealed class SimulationStore : IDisposable
     SqliteTransaction? tx;
     readonly SqliteCommand insert;
     int batch;
-    readonly string run;
+    readonly string runId;
     public string Path { get; }
     public long Duplicates { get; private set; }
     public long Written { get; private set; }
     public SimulationStore(string path, string runId)
     {
         // The path must include a directory part, because GetDirectoryName is dereferenced.
-        Path = path; run = runId; Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+        Path = path; this.runId = runId; Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
         db = new("Data Source=" + path); db.Open(); try {
         // WAL with synchronous=FULL makes each commit durable. The runs row is a plain INSERT on a
         // primary key, so each runId can be used only once per database file.
@@ -56,7 +56,7 @@ public sealed class SimulationStore : IDisposable
     public void Resource(ResourceCalendar r)
     {
         tx ??= db.BeginTransaction(); insert.Transaction = tx;
-        using var c = db.CreateCommand(); c.Transaction = tx; c.CommandText = "INSERT INTO resources VALUES($run,$d,$v,$s,$a,$o,$r,$lat,$lon)"; c.Parameters.AddWithValue("$run", run); c.Parameters.AddWithValue("$d", r.DriverId); c.Parameters.AddWithValue("$v", r.VehicleId); c.Parameters.AddWithValue("$s", r.Seats); c.Parameters.AddWithValue("$a", r.Accessible ? 1 : 0); c.Parameters.AddWithValue("$o", r.OnDuty ? 1 : 0); c.Parameters.AddWithValue("$r", r.VehicleAvailable ? 1 : 0); c.Parameters.AddWithValue("$lat", r.Position.Latitude); c.Parameters.AddWithValue("$lon", r.Position.Longitude); c.ExecuteNonQuery();
+        using var c = db.CreateCommand(); c.Transaction = tx; c.CommandText = "INSERT INTO resources VALUES($run,$d,$v,$s,$a,$o,$r,$lat,$lon)"; c.Parameters.AddWithValue("$run", runId); c.Parameters.AddWithValue("$d", r.DriverId); c.Parameters.AddWithValue("$v", r.VehicleId); c.Parameters.AddWithValue("$s", r.Seats); c.Parameters.AddWithValue("$a", r.Accessible ? 1 : 0); c.Parameters.AddWithValue("$o", r.OnDuty ? 1 : 0); c.Parameters.AddWithValue("$r", r.VehicleAvailable ? 1 : 0); c.Parameters.AddWithValue("$lat", r.Position.Latitude); c.Parameters.AddWithValue("$lon", r.Position.Longitude); c.ExecuteNonQuery();
         // The block parameters are removed after each row, so the next AddWithValue does not add a
         // second parameter with the same name. $run and $d stay bound for every block row.
         foreach (var b in r.Blocks) { c.CommandText="INSERT INTO blocks VALUES($run,$d,$start,$end,$reason)"; c.Parameters.AddWithValue("$start",b.Start); c.Parameters.AddWithValue("$end",b.End); c.Parameters.AddWithValue("$reason",b.Reason); c.ExecuteNonQuery(); c.Parameters.RemoveAt("$start"); c.Parameters.RemoveAt("$end"); c.Parameters.RemoveAt("$reason"); }
