@@ -130,7 +130,7 @@ public sealed class Booking
     /// <summary>
     /// The fare is always shown in en-GB currency whatever the machine's culture.
     /// </summary>
-    public string When => PickupAt.ToString("dd MMM HH:mm"); public string FareText => Fare.ToString("C", System.Globalization.CultureInfo.GetCultureInfo("en-GB"));
+    public string When => PickupAt.ToString("dd MMM HH:mm"); public string FareText => Fare.ToString("C", CultureInfo.GetCultureInfo("en-GB"));
     public string Needs => $"{Passengers} passenger{(Passengers == 1 ? "" : "s")}{(Accessible ? " · accessible" : "")}";
 }
 public sealed class Journal { public DateTimeOffset At { get; set; } = DateTimeOffset.UtcNow; public string Action { get; set; } = ""; public string Detail { get; set; } = ""; }

@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window
         // Earlier docked children take the outer edge, so the error line sits below the buttons.
         // The last child, the scroll viewer, fills what remains.
         var error=Text("",13);error.Foreground=Brushes.Firebrick;p.Children.Add(error);DockPanel.SetDock(error,Dock.Bottom);
-        var buttons=new WrapPanel{HorizontalAlignment=System.Windows.HorizontalAlignment.Right};
+        var buttons=new WrapPanel{HorizontalAlignment=HorizontalAlignment.Right};
         // The window stays open when the workspace revision has moved since the form opened, or
         // when apply throws. The message goes into the error line and the typed values are kept.
         buttons.Children.Add(B("Apply",()=>{try{if(Engine.State.Revision!=formRevision)throw new InvalidOperationException("The workspace changed while this draft was open. Your text is retained. Cancel and reopen against the current records before applying.");apply();w.Close();}catch(Exception x){error.Text=x.Message;}}));
@@ -151,5 +151,5 @@ public sealed partial class MainWindow : Window
         if(ReviewInteraction.Show(this,$"Import {bookings.Count} bookings?\n\n{text}\n\nAll imported bookings become Requested, with no driver and no paid receipt. Branding, vehicles, drivers, status history, request identities and tracking links are not imported. This adds records; existing bookings remain. Undo is available.","Review booking import",MessageBoxButton.YesNo)!=MessageBoxResult.Yes)return;
         Engine.Commit("Import "+bookings.Count+" bookings",p=>{foreach(var b in bookings)Rules.Add(p,b);});Notify("Import accepted as one transaction. Original source retained: "+d.FileName);
     }
-    internal static Brush Ink=>Colour("#173B4B");internal static Brush Teal=>Colour("#168B80");internal static Brush Colour(string s)=>(Brush)new System.Windows.Media.BrushConverter().ConvertFromString(s)!;
+    internal static Brush Ink=>Colour("#173B4B");internal static Brush Teal=>Colour("#168B80");internal static Brush Colour(string s)=>(Brush)new BrushConverter().ConvertFromString(s)!;
 }

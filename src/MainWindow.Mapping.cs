@@ -21,7 +21,7 @@ public partial class MainWindow
         // The file is read before the prompt, so an unreadable backup fails before anything is
         // archived or replaced.
         if (ReviewInteraction.Show(this, "Open this project as the active workspace? Current records will be backed up first.", "Open project",
-            System.Windows.MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+            MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
         // Archiving comes before Replace so the current records are saved before they are
         // overwritten.
         ArchiveCurrent();
@@ -87,7 +87,7 @@ public partial class MainWindow
         tools.Children.Add(B("Clear route", () => { routePreview = null; DrawMap(); }));
         var postcode = Field(""); postcode.Width = 110; postcode.Margin = new Thickness(0, 0, 7, 6); postcode.ToolTip = "Enter a full UK postcode. Only the postcode is sent to postcodes.io; review the entrance.";
         tools.Children.Add(postcode); tools.Children.Add(B("Find postcode", () => FindPostcode(postcode.Text)));
-        var work = ((StackPanel)page.Children[0]); work.Children.Add(tools);
+        var work = (StackPanel)page.Children[0]; work.Children.Add(tools);
         mapInfo = Text("Right-click the map to place the selected pickup/destination or save a location. Drag to pan; wheel to zoom.", 12);
         work.Children.Add(mapInfo);
         routeProgress = new ProgressBar { Height = 4, Visibility = Visibility.Collapsed, IsIndeterminate = true }; work.Children.Add(routeProgress);
@@ -149,7 +149,7 @@ public partial class MainWindow
     {
         if (map is null) return;
         Booking[] jobs = selected ? [Selected()] : DayJobs.Where(b => !Rules.Finished(b)).ToArray();
-        var xs = new System.Collections.Generic.List<Point>();
+        var xs = new List<Point>();
         foreach (var b in jobs) { if (b.PickupLat is { } a) xs.Add(World(a, b.PickupLon.Value)); if (b.DropLat is { } c) xs.Add(World(c, b.DropLon.Value)); }
         if (!selected) xs.AddRange(Engine.State.Drivers.Where(d => d.OnDuty).Select(d => World(d.Latitude, d.Longitude)));
         if (xs.Count == 0) throw new InvalidOperationException("No located journeys. Right-click to set pickup and destination pins.");
@@ -172,7 +172,7 @@ public partial class MainWindow
         // The fractional zoom is truncated to a whole tile level. left/top are the canvas's
         // top-left corner in pixel space at that level.
         map.Children.Clear(); int z = (int)zoom; double size = Math.Pow(2, z), left = centre.X * size - map.ActualWidth / 2, top = centre.Y * size - map.ActualHeight / 2;
-        var tiles = new System.Collections.Generic.List<(Image Image, int X, int Y, int Z)>();
+        var tiles = new List<(Image Image, int X, int Y, int Z)>();
         if (!mapBackground.StartsWith("Pins", StringComparison.Ordinal))
         {
             // Walks the tile grid covering the visible canvas. It skips indices outside 0..2^z−1

@@ -94,13 +94,13 @@ public sealed partial class MainWindow : Window
             // then refreshed with them.
             settings.Load(); Refresh();
             // --website starts the passenger site and records its URL in website.json under Root.
-            if (System.Linq.Enumerable.Contains(args, "--website")) { Host = new WebHost(this); Host.Start(); System.IO.File.WriteAllText(System.IO.Path.Combine(Root, "website.json"), System.Text.Json.JsonSerializer.Serialize(new { url = Host.Url })); }
+            if (args.Contains("--website")) { Host = new WebHost(this); Host.Start(); File.WriteAllText(Path.Combine(Root, "website.json"), JsonSerializer.Serialize(new { url = Host.Url })); }
             // Setting IsChecked raises the Checked handler, which creates the bridge before the
             // pipe name is written to connection.json. If the bridge fails, the box is unchecked
             // again and the file is still written.
-            if (System.Linq.Enumerable.Contains(args, "--serve-check")) { Host = new WebHost(this); Host.Start(); ai.IsChecked = true; System.IO.File.WriteAllText(System.IO.Path.Combine(Root, "connection.json"), System.Text.Json.JsonSerializer.Serialize(new { url = Host.Url, pipe = LiveBridge.PipeName })); }
+            if (args.Contains("--serve-check")) { Host = new WebHost(this); Host.Start(); ai.IsChecked = true; File.WriteAllText(Path.Combine(Root, "connection.json"), JsonSerializer.Serialize(new { url = Host.Url, pipe = LiveBridge.PipeName })); }
             // The UI check takes the last command-line argument, whichever it is, as its input.
-            if (System.Linq.Enumerable.Contains(args, "--ui-check")) _ = VerifyUi(System.Linq.Enumerable.Last(args));
+            if (args.Contains("--ui-check")) _ = VerifyUi(args.Last());
         };
         // Everything started in the background by this window is stopped here, including offline
         // routing started by this process.
