@@ -129,7 +129,7 @@ namespace TaxiBooking
                 var to = w.Places[airport ? 6 + i % 2 : (i + 2) % 6];
                 // Bookings come in groups of eight, five minutes apart, with a new group every two
                 // hours. Booking index 9 is picked up at 09:05, and the last of 48 at 17:35.
-                var pickup = DateTime.Today.AddHours((airport ? 7 : 7) + (i / 8) * 2).AddMinutes(i % 8 * 5);
+                var pickup = DateTime.Today.AddHours(7 + (i / 8) * 2).AddMinutes(i % 8 * 5);
                 // Every seventh booking carries five passengers and so needs vehicle 3 or 6. Local
                 // fares run 12–28 and airport fares 65–105. Account payment only appears in the
                 // airport set, together with the account name.

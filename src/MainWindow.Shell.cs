@@ -26,7 +26,7 @@ public sealed partial class MainWindow : Window
     {
         UiTesting = args.Contains("--ui-check"); Root = root;
         Width = 1480; Height = 930; MinWidth = 1050; MinHeight = 680; WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        Title = "Taxi Booking Studio 0.2.0"; FontFamily = new FontFamily("Segoe UI"); FontSize = 13; Foreground = Ink; Background = Colour("#F1F6F5");
+        Title = "Taxi Booking Studio " + App.Version; FontFamily = new FontFamily("Segoe UI"); FontSize = 13; Foreground = Ink; Background = Colour("#F1F6F5");
         string active = Path.Combine(root, "active.taxibook"); Workspace workspace;
         try { workspace = File.Exists(active) ? Store.Read(active) : Examples.Create(false); }
         catch (Exception error) { ReviewInteraction.Show(null, "The saved workspace could not be read. It is retained; a separate recovery workspace will open. " + error.Message, "Workspace recovery"); active = Path.Combine(root, "recovery-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".taxibook"); workspace = Examples.Create(false); }
@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
         work.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(205) }); work.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         main.Children.Add(work);
         var side = new DockPanel { Background = Colour("#12313D") }; work.Children.Add(side);
-        var footer = new TextBlock { Text = "Local records · 0.2.0", Foreground = Colour("#A3C9D1"), Margin = new(12), FontSize = 11 }; DockPanel.SetDock(footer, Dock.Bottom); side.Children.Add(footer);
+        var footer = new TextBlock { Text = "Local records · " + App.Version, Foreground = Colour("#A3C9D1"), Margin = new(12), FontSize = 11 }; DockPanel.SetDock(footer, Dock.Bottom); side.Children.Add(footer);
         side.Children.Add(new ScrollViewer { Content = navigation, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         navigation.Children.Add(new TextBlock { Text = "WORKSPACE", Foreground = Colour("#9DC8CE"), FontSize = 10, Margin = new(12, 10, 0, 7) });
         foreach (var page in new[] { "Overview", "Bookings", "Dispatch & map", "Drivers & vehicles", "Passenger website", "Fares & accounts", "Simulation lab", "Reports", "Activity" })
@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
 
     void Feedback()
     {
-        DesktopFeedback.Show(this, "Taxi Booking Studio", "0.2.0", Path.Combine(Root, "Feedback"));
+        DesktopFeedback.Show(this, "Taxi Booking Studio", App.Version, Path.Combine(Root, "Feedback"));
     }
 
     /// <summary>
@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window
         // While a branding draft is open, only the subtitle is updated. The page is not rebuilt,
         // so Engine.Changed events do not throw away draft edits.
         if (brandDirty && PageName == "Passenger website") { subtitle.Text = "Branding draft retained · workspace revision " + Engine.State.Revision; return; }
-        Title = "Taxi Booking Studio 0.2.0 · " + Engine.State.Brand.Name;
+        Title = "Taxi Booking Studio " + App.Version + " · " + Engine.State.Brand.Name;
         company.Text = Engine.State.Brand.Name;
         subtitle.Text = (Engine.State.Demonstration ? "DEMONSTRATION · fictional records" : "LOCAL COMPANY RECORDS") + "   |   " + Engine.State.Name + "   |   Revision " + Engine.State.Revision;
         // The highlight matches a button's caption to PageName, so page names must equal the
@@ -271,7 +271,7 @@ public sealed partial class MainWindow : Window
     void Developer() => Guide("API.md");
     void AiConnection() => Guide("API.md");
     void Capabilities() => Guide("CAPABILITIES.md");
-    void About() => ReviewInteraction.Show(this, "Taxi Booking Studio 0.2.0\nA booking, dispatch and branded passenger-website review application for independent taxi operators. Local website demonstration; manual driver updates. A public hosted demonstration is available separately. Native driver/passenger apps, live GPS and commercial release qualification remain to develop.", "About Taxi Booking Studio", MessageBoxButton.OK);
+    void About() => ReviewInteraction.Show(this, "Taxi Booking Studio " + App.Version + "\nA booking, dispatch and branded passenger-website review application for independent taxi operators. Local website demonstration; manual driver updates. A public hosted demonstration is available separately. Native driver/passenger apps, live GPS and commercial release qualification remain to develop.", "About Taxi Booking Studio", MessageBoxButton.OK);
     void EnableAi()
     {
         try

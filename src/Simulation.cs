@@ -105,7 +105,7 @@ public sealed class SimulationOptions
 
 public sealed class SimulationReport
 {
-    public string Version { get; set; } = "0.2.0";
+    public string Version { get; set; } = App.Version;
     public string Status { get; set; } = "Completed";
     public DateTimeOffset Completed { get; set; } = DateTimeOffset.UtcNow;
     public SimulationOptions Options { get; set; } = new();
@@ -129,7 +129,7 @@ public static class SimulationSuite
         var report = new SimulationReport { Options = Store.Clone(options) };
         string marker = Path.Combine(folder, "run-state.json");
         // Overwrites run-state.json, so the file shows only the latest state and phase.
-        void Mark(string state, string phase) => File.WriteAllText(marker, JsonSerializer.Serialize(new { state, phase, version = "0.2.0", utc = DateTimeOffset.UtcNow }, Store.Json));
+        void Mark(string state, string phase) => File.WriteAllText(marker, JsonSerializer.Serialize(new { state, phase, version = App.Version, utc = DateTimeOffset.UtcNow }, Store.Json));
         try
         {
             // Full scale scales from 43,000 cars. The +50% scenario uses integer math: 43,000*3/2

@@ -109,9 +109,9 @@ public sealed class DispatchIndex
     public string? Check(Booking b, string driverId) => For(driverId).Check(Slot(b), b.Passengers, b.Accessible);
     public void Reserve(Booking b, string driverId) => For(driverId).Reserve(Slot(b), b.Passengers, b.Accessible);
     /// <summary>
-    /// DateTime ticks are 100 ns, so 600,000,000 ticks make a minute; one hour of ticks gives 60.0.
+    /// Ticks as fractional minutes; one hour of ticks gives 60.0.
     /// </summary>
-    public static double Minutes(DateTime time) => time.Ticks / (10.0 * 1000 * 1000 * 60);
+    public static double Minutes(DateTime time) => time.Ticks / (double)TimeSpan.TicksPerMinute;
     /// <summary>
     /// End is pickup plus duration; a latitude without its longitude makes .Value throw.
     /// </summary>
