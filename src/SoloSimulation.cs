@@ -7,7 +7,7 @@ public static class SoloSimulation
     private static DispatchPoint Home => new(53.5, -1.35);
     private static double Km(DispatchPoint a, DispatchPoint b) => Rules.Distance(a.Latitude, a.Longitude, b.Latitude, b.Longitude) * 1.3;
     private static decimal Round(decimal d) => decimal.Round(d, 2, MidpointRounding.AwayFromZero);
-    private static double returnMinutesForScore(DispatchPoint point) => Km(point, Home) / 50 * 60;
+    private static double ReturnMinutesForScore(DispatchPoint point) => Km(point, Home) / 50 * 60;
     private sealed record Offer(int Id, int Released, int Pickup, DispatchPoint From, DispatchPoint To, int Duration, double Km, decimal Fare, bool Cancels, double ActualFactor);
 
     public static List<SoloDay> Run(int seed, int days, string policy, SoloEconomics costs, int hiddenSalt = 0)
@@ -63,13 +63,13 @@ public static class SoloSimulation
             var driverBreakStart = planned + 4 * 60;
             var driverBreakEnd = driverBreakStart + 30;
             calendar.Blocks.Add((driverBreakStart, driverBreakEnd, "Planned driver break"));
-            var started = new HashSet<int>(); var time = (double)planned; var lastUseful = (double)planned; var driverOutApplied = false;
+            var started = new HashSet<int>(); var time = (double)planned; var lastUseful = (double)planned; var breakdownApplied = false;
             while (time < close)
             {
                 // The breakdown block is added only once the clock reaches its start, so Check
                 // cannot see it when offers are chosen. Work already under way is cut short at
                 // breakStart instead.
-                if (breakdown && !driverOutApplied && time >= breakStart) { calendar.Blocks.Add((breakStart, breakEnd, "Vehicle breakdown")); driverOutApplied = true; }
+                if (breakdown && !breakdownApplied && time >= breakStart) { calendar.Blocks.Add((breakStart, breakEnd, "Vehicle breakdown")); breakdownApplied = true; }
                 var busy = calendar.Blocks.FirstOrDefault(b => time >= b.Start && time < b.End);
                 // A default tuple has Start equal to End, so this test is false when no block
                 // matches.
@@ -88,7 +88,7 @@ public static class SoloSimulation
                     // Return distance is charged only when the drop-off is more than 25 km from
                     // Home.
                     var estimatedReturn = Km(offer.To, Home) > 25 ? Km(offer.To, Home) : 0; var expected = offer.Fare * (1 - costs.CommissionRate) - (decimal)(empty + offer.Km + estimatedReturn) * (costs.FuelPerKm + costs.MaintenancePerKm);
-                    var expectedMinutes = pickup + duration - time + (Km(offer.To, Home) > 25 ? returnMinutesForScore(offer.To) : 0);
+                    var expectedMinutes = pickup + duration - time + (Km(offer.To, Home) > 25 ? ReturnMinutesForScore(offer.To) : 0);
                     // Contribution per hour, with at least 6 minutes in the denominator. For
                     // example, 15 earned over 45 minutes scores 20.
                     var score = (double)expected / Math.Max(.1, expectedMinutes / 60);
@@ -106,7 +106,7 @@ public static class SoloSimulation
                         var returnSlot = new DispatchSlot("reposition-" + time, time, time + back, point, Home);
                         if (calendar.Check(returnSlot) == null)
                         {
-                            var end = breakdown && !driverOutApplied && breakStart >= time && breakStart < time + back ? breakStart : time + back;
+                            var end = breakdown && !breakdownApplied && breakStart >= time && breakStart < time + back ? breakStart : time + back;
                             var moved = Math.Clamp((end - time) / Math.Max(.001, back), 0, 1); var landed = new DispatchPoint(point.Latitude + (Home.Latitude - point.Latitude) * moved, point.Longitude + (Home.Longitude - point.Longitude) * moved);
                             calendar.Reserve(new DispatchSlot(returnSlot.Id, time, end, point, landed), 1);
                             record.EmptyKm += distance * moved; record.VariableCosts += (decimal)(distance * moved) * (costs.FuelPerKm + costs.MaintenancePerKm); record.BusyMinutes += end - time; time = end; point = landed; continue;
@@ -116,27 +116,26 @@ public static class SoloSimulation
                     // (120 and 45 for Flexible). Otherwise the clock waits one minute and rescans.
                     if (contribution && (time - planned >= (flexible ? 120 : 240) && time - lastUseful >= (flexible ? 45 : 90))) break; time += 1; continue;
                 }
-                var current = chosen;
-                if (record.FirstDecisionId < 0) record.FirstDecisionId = current.Id; started.Add(current.Id);
+                if (record.FirstDecisionId < 0) record.FirstDecisionId = chosen.Id; started.Add(chosen.Id);
                 // A cancelled ride holds the car for 5 minutes after pickup and pays nothing.
                 // Otherwise the hidden ActualFactor sets the length, not the padded estimate used
                 // for feasibility.
-                var naturalEnd = chosenPickup + (current.Cancels ? 5 : current.Duration * current.ActualFactor);
+                var naturalEnd = chosenPickup + (chosen.Cancels ? 5 : chosen.Duration * chosen.ActualFactor);
                 // A ride that overruns its estimate can reach a block that starts during it, such
                 // as the planned break, and is stopped at that block.
                 var blockers = calendar.Blocks.Where(b => b.Start >= time && b.Start < naturalEnd).Select(b => b.Start).ToList();
-                if (breakdown && !driverOutApplied && breakStart >= time && breakStart < naturalEnd) blockers.Add(breakStart);
+                if (breakdown && !breakdownApplied && breakStart >= time && breakStart < naturalEnd) blockers.Add(breakStart);
                 var limit = blockers.Count == 0 ? close : Math.Min(close, blockers.Min());
                 var interrupted = naturalEnd > limit; var actualEnd = Math.Min(naturalEnd, limit);
                 // The Max(1) guards keep a zero-length ride or approach from dividing by zero.
                 var progress = Math.Clamp((actualEnd - chosenPickup) / Math.Max(1, naturalEnd - chosenPickup), 0, 1);
-                var paidKm = current.Cancels ? 0 : current.Km * progress; var emptyKm = chosenEmpty * Math.Clamp((actualEnd - time) / Math.Max(1, chosenPickup - time), 0, 1);
-                var endPoint = actualEnd < chosenPickup ? new DispatchPoint(point.Latitude + (current.From.Latitude - point.Latitude) * Math.Clamp((actualEnd - time) / Math.Max(1, chosenPickup - time), 0, 1), point.Longitude + (current.From.Longitude - point.Longitude) * Math.Clamp((actualEnd - time) / Math.Max(1, chosenPickup - time), 0, 1)) : current.Cancels ? current.From : new DispatchPoint(current.From.Latitude + (current.To.Latitude - current.From.Latitude) * progress, current.From.Longitude + (current.To.Longitude - current.From.Longitude) * progress);
-                calendar.Reserve(new DispatchSlot(current.Id.ToString(), time, actualEnd, point, endPoint), 1);
+                var paidKm = chosen.Cancels ? 0 : chosen.Km * progress; var emptyKm = chosenEmpty * Math.Clamp((actualEnd - time) / Math.Max(1, chosenPickup - time), 0, 1);
+                var endPoint = actualEnd < chosenPickup ? new DispatchPoint(point.Latitude + (chosen.From.Latitude - point.Latitude) * Math.Clamp((actualEnd - time) / Math.Max(1, chosenPickup - time), 0, 1), point.Longitude + (chosen.From.Longitude - point.Longitude) * Math.Clamp((actualEnd - time) / Math.Max(1, chosenPickup - time), 0, 1)) : chosen.Cancels ? chosen.From : new DispatchPoint(chosen.From.Latitude + (chosen.To.Latitude - chosen.From.Latitude) * progress, chosen.From.Longitude + (chosen.To.Longitude - chosen.From.Longitude) * progress);
+                calendar.Reserve(new DispatchSlot(chosen.Id.ToString(), time, actualEnd, point, endPoint), 1);
                 record.BusyMinutes += actualEnd - time; record.EmptyKm += emptyKm; record.PaidKm += paidKm;
                 // Only completed rides earn a fare and pay commission. An interrupted ride counts
                 // as interrupted even if it would have cancelled.
-                decimal commission = 0; if (interrupted) record.Interrupted++; else if (current.Cancels) record.Cancelled++; else { record.Completed++; record.GrossFares += current.Fare; commission = current.Fare * costs.CommissionRate; }
+                decimal commission = 0; if (interrupted) record.Interrupted++; else if (chosen.Cancels) record.Cancelled++; else { record.Completed++; record.GrossFares += chosen.Fare; commission = chosen.Fare * costs.CommissionRate; }
                 record.VariableCosts += commission + (decimal)(emptyKm + paidKm) * (costs.FuelPerKm + costs.MaintenancePerKm);
                 // Time always advances by at least 0.001 so the loop cannot stall when actualEnd
                 // equals time.
@@ -151,7 +150,7 @@ public static class SoloSimulation
                 var returnSlot = new DispatchSlot("return", time, time + returnTravel, point, Home);
                 if (calendar.Check(returnSlot) == null)
                 {
-                    var end = breakdown && !driverOutApplied && breakStart >= time && breakStart < time + returnTravel ? breakStart : time + returnTravel;
+                    var end = breakdown && !breakdownApplied && breakStart >= time && breakStart < time + returnTravel ? breakStart : time + returnTravel;
                     var progress = returnTravel > 0 ? Math.Clamp((end - time) / returnTravel, 0, 1) : 1;
                     record.EmptyKm += returnDistance * progress; record.VariableCosts += (decimal)(returnDistance * progress) * (costs.FuelPerKm + costs.MaintenancePerKm); record.BusyMinutes += returnTravel * progress; time = end;
                     point = new DispatchPoint(point.Latitude + (Home.Latitude - point.Latitude) * progress, point.Longitude + (Home.Longitude - point.Longitude) * progress);
@@ -207,11 +206,11 @@ public static class SoloSimulation
         for (var i = 0; i < validationSeeds; i++)
         {
             token.ThrowIfCancellationRequested();
-            int block = seed + 10_000 + i;
-            var first = Run(block, days, "First available", costs);
-            var selected = Run(block, days, report.SelectedPolicy, costs);
+            int holdoutSeed = seed + 10_000 + i;
+            var first = Run(holdoutSeed, days, "First available", costs);
+            var selected = Run(holdoutSeed, days, report.SelectedPolicy, costs);
             // Runs are deterministic, so an existing run is reused when policies coincide.
-            var cash = report.SelectedCashPolicy == "First available" ? first : report.SelectedCashPolicy == report.SelectedPolicy ? selected : Run(block, days, report.SelectedCashPolicy, costs);
+            var cash = report.SelectedCashPolicy == "First available" ? first : report.SelectedCashPolicy == report.SelectedPolicy ? selected : Run(holdoutSeed, days, report.SelectedCashPolicy, costs);
             comparisonCash.AddRange(cash);
             cashChanges.Add(cash.Sum(x => x.CashSurplus) - first.Sum(x => x.CashSurplus));
             if (first.Concat(selected).Concat(cash).Any(x => x.ConstraintViolations > 0)) throw new InvalidDataException("Solo physical availability audit failed.");
