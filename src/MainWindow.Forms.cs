@@ -99,7 +99,7 @@ public sealed partial class MainWindow : Window
         buttons.Children.Add(B("Cancel",w.Close));p.Children.Add(buttons);DockPanel.SetDock(buttons,Dock.Bottom);
         // A tooltip given by the caller is kept. Every control gets its label as its automation
         // name for screen readers.
-        var stack=new StackPanel();if(intro.Length>0)stack.Children.Add(Text(intro,13));foreach(var f in fields){stack.Children.Add(Text(f.Label,12));if(f.Control is FrameworkElement f2){f2.Margin=new(0,0,0,12);f2.ToolTip??=f.Label;AutomationProperties.SetName(f2,f.Label);}stack.Children.Add(f.Control);}
+        var stack=new StackPanel();if(intro.Length>0)stack.Children.Add(Text(intro,13));foreach(var f in fields){stack.Children.Add(Text(f.Label,12));if(f.Control is FrameworkElement element){element.Margin=new(0,0,0,12);element.ToolTip??=f.Label;AutomationProperties.SetName(element,f.Label);}stack.Children.Add(f.Control);}
         p.Children.Add(new ScrollViewer{Content=stack,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});w.Content=p;w.ShowDialog();
     }
     internal void EditBooking(Booking? existing=null)

@@ -82,10 +82,10 @@ public sealed partial class MainWindow : Window
             button.HorizontalContentAlignment = HorizontalAlignment.Left; button.Background = Brushes.Transparent; button.BorderThickness = new(0); button.Foreground = Brushes.White; button.Margin = new(5, 1, 5, 1); button.Padding = new(10, 8, 6, 8);
             navigation.Children.Add(button);
         }
-        var page0 = new DockPanel { Margin = new(24, 18, 24, 12) }; Grid.SetColumn(page0, 1); work.Children.Add(page0);
+        var pageArea = new DockPanel { Margin = new(24, 18, 24, 12) }; Grid.SetColumn(pageArea, 1); work.Children.Add(pageArea);
         var title = new StackPanel(); title.Children.Add(company); title.Children.Add(subtitle);
-        DockPanel.SetDock(title, Dock.Top); page0.Children.Add(title);
-        page0.Children.Add(content);
+        DockPanel.SetDock(title, Dock.Top); pageArea.Children.Add(title);
+        pageArea.Children.Add(content);
         settings = new DesktopSettings(this, "TaxiBookingStudio", Path.Combine(root, "Settings"), ".taxiworkspace", Notify,
             new ViewPreference("NavigationWidth", () => work.ColumnDefinitions[0].Width.Value, v => work.ColumnDefinitions[0].Width = new GridLength(v), 170, 320, false));
         Loaded += (_, _) =>
