@@ -79,7 +79,7 @@ public static class Rules
         // Only on-duty drivers are counted, so off-duty drivers may share a vehicle.
         if (p.Drivers.GroupBy(d=>d.VehicleId).Any(g=>g.Count(d=>d.OnDuty)>1)) throw new InvalidDataException("A vehicle cannot have two on-duty drivers.");
         foreach(var pl in p.Places) { Text(pl.Name,"Place name",150); Coordinate(pl.Latitude,pl.Longitude,"Saved place"); }
-        foreach(var b2 in p.Bookings){ ValidateBooking(b2); if(b2.DriverId.Length>0 && !driverIds.Contains(b2.DriverId)) throw new InvalidDataException("Unknown booking driver.");}
+        foreach(var booking in p.Bookings){ ValidateBooking(booking); if(booking.DriverId.Length>0 && !driverIds.Contains(booking.DriverId)) throw new InvalidDataException("Unknown booking driver.");}
         // Completed and cancelled jobs are excluded, so they never block a new allocation.
         foreach(var g in p.Bookings.Where(x=>x.DriverId.Length>0 && !Finished(x)).GroupBy(x=>x.DriverId))
         {

@@ -183,10 +183,10 @@ public static class SchedulingChecks
         ok(r.Check(new("down", 320, 350, near, near), 1, false)?.Contains("Downtime") == true, "Repair blocks new allocation");
         ok(new ResourceCalendar { OnDuty = false }.Check(new("j", 0, 10, near, near), 1, false) != null, "Off-duty resource rejected");
         ok(new ResourceCalendar { VehicleAvailable = false }.Check(new("j", 0, 10, near, near), 1, false) != null, "Unavailable car rejected");
-        var old1 = Path.Combine(folder, "format1.taxibook"); var base1 = Examples.Create(false); base1.Format = 1;
-        string json1 = System.Text.Json.JsonSerializer.Serialize(base1, Store.Json); File.WriteAllText(old1, json1);
-        var upgraded = Store.Read(old1);
-        ok(upgraded.Format == 2 && upgraded.Bookings.Count == base1.Bookings.Count && File.ReadAllText(old1) == json1, "Format 1 upgrades without rewriting the source");
+        var format1Path = Path.Combine(folder, "format1.taxibook"); var format1 = Examples.Create(false); format1.Format = 1;
+        string format1Json = System.Text.Json.JsonSerializer.Serialize(format1, Store.Json); File.WriteAllText(format1Path, format1Json);
+        var upgraded = Store.Read(format1Path);
+        ok(upgraded.Format == 2 && upgraded.Bookings.Count == format1.Bookings.Count && File.ReadAllText(format1Path) == format1Json, "Format 1 upgrades without rewriting the source");
         var solo = Examples.Single();
         Rules.Validate(solo);
         ok(solo.Vehicles.Count == 1 && solo.Drivers.Count == 1 && solo.Vehicles[0].Unavailable.Count > 0, "Single-car example preserves vehicle and driver downtime");
@@ -207,7 +207,7 @@ public static class SchedulingChecks
         var rng = new Random(331); int decisions = 0;
         for (int trial = 0; trial < 20; trial++)
         {
-            var rr = new ResourceCalendar { Seats = 4, Position = near };
+            var calendar = new ResourceCalendar { Seats = 4, Position = near };
             for (int k = 0; k < 500; k++)
             {
                 double start = rng.Next(0, 1400);
@@ -216,19 +216,19 @@ public static class SchedulingChecks
                 var s = new DispatchSlot("R" + k, start, start + rng.Next(5, 60), pickup, drop);
                 // The reference scans every slot linearly, independent of the binary search, and
                 // also lets jobs touch.
-                bool feasible = !rr.Slots.Any(x => s.Start < x.End && x.Start < s.End);
+                bool feasible = !calendar.Slots.Any(x => s.Start < x.End && x.Start < s.End);
                 if (feasible)
                 {
-                    var before = rr.Slots.Where(x => x.End <= start).OrderByDescending(x => x.End).FirstOrDefault();
-                    var after = rr.Slots.Where(x => x.Start >= s.End).OrderBy(x => x.Start).FirstOrDefault();
+                    var before = calendar.Slots.Where(x => x.End <= start).OrderByDescending(x => x.End).FirstOrDefault();
+                    var after = calendar.Slots.Where(x => x.Start >= s.End).OrderBy(x => x.Start).FirstOrDefault();
                     if ((before != null && before.End + DispatchIndex.EstimatedTravel(before.Drop!.Value, s.Pickup!.Value) > start + 1e-5) ||
                         (after != null && s.End + DispatchIndex.EstimatedTravel(s.Drop!.Value, after.Pickup!.Value) > after.Start + 1e-5)) feasible = false;
                 }
-                bool admitted = rr.Check(s, 1, false) is null;
+                bool admitted = calendar.Check(s, 1, false) is null;
                 if (feasible != admitted) throw new Exception("Indexed calendar differs from independent full-scan reference.");
                 // The increment sits outside the if, so every candidate is counted, admitted or
                 // not; 20 trials of 500 give the 10,000 checked below.
-                if (admitted) rr.Reserve(s, 1, false); decisions++;
+                if (admitted) calendar.Reserve(s, 1, false); decisions++;
             }
         }
         ok(decisions == 10_000, "10,000 random calendar decisions agree with full-scan reference");
