@@ -10,7 +10,7 @@ public static class Rules
     public static readonly string[] Payments = ["Cash","Card externally","Account"];
     public static bool Finished(Booking b) => b.Status is "Completed" or "Cancelled";
 
-    public static double Distance(double a,double b,double c,double d) => RouteDispatch.Maps.Distance(a,b,c,d);
+    public static double Distance(double lat1,double lon1,double lat2,double lon2) => RouteDispatch.Maps.Distance(lat1,lon1,lat2,lon2);
 
     public static void Text(string value,string field,int max,bool required=true)
     {

@@ -33,7 +33,7 @@ public sealed class SimulationStore : IDisposable
         // VALUES has no column list, so the parameter order must match the events column order.
         // The parameters are created once and the command is prepared, so each Add only rebinds
         // values.
-        insert = db.CreateCommand(); insert.CommandText = "INSERT OR IGNORE INTO events VALUES($run,$seq,$driver,$start,$end,$fromLat,$fromLon,$toLat,$toLon,$result,$reason,$fare,$cost,$people,$accessible)"; foreach (string p in new[] { "run", "seq", "driver", "start", "end", "fromLat", "fromLon", "toLat", "toLon", "result", "reason", "fare", "cost", "people", "accessible" }) insert.Parameters.Add(new SqliteParameter("$" + p, (object?)null)); insert.Prepare();
+        insert = db.CreateCommand(); insert.CommandText = "INSERT OR IGNORE INTO events VALUES($run,$seq,$driver,$start,$end,$fromLat,$fromLon,$toLat,$toLon,$result,$reason,$fare,$cost,$people,$accessible)"; foreach (string p in new[] { "run", "seq", "driver", "start", "end", "fromLat", "fromLon", "toLat", "toLon", "result", "reason", "fare", "cost", "people", "accessible" }) insert.Parameters.Add(new SqliteParameter("$" + p, null)); insert.Prepare();
         } catch { db.Dispose(); throw; }
     }
     public bool Add(string run, int seq, string driver, DispatchSlot slot, string result, string reason, long fare, long cost, int people = 0, bool accessible = false)
@@ -75,7 +75,7 @@ public sealed class SimulationStore : IDisposable
         // end. A driver's first event has a NULL previousEnd and is never counted. The 0.00001
         // tolerance lets slots touch: a previous end of 10.5 with a start of 10.5 is fine, but a
         // start of 10.4 counts.
-        c.CommandText="WITH timeline AS (SELECT start,LAG(end) OVER(PARTITION BY driver ORDER BY start) AS previousEnd FROM events WHERE run=$run AND result='Assigned') SELECT COUNT(*) FROM timeline WHERE previousEnd>start+0.00001"; long overlaps=(long)(c.ExecuteScalar()!);
+        c.CommandText="WITH timeline AS (SELECT start,LAG(end) OVER(PARTITION BY driver ORDER BY start) AS previousEnd FROM events WHERE run=$run AND result='Assigned') SELECT COUNT(*) FROM timeline WHERE previousEnd>start+0.00001"; long overlaps=(long)c.ExecuteScalar()!;
         return (a.Item1,a.Item2,a.Item3,a.Item4,overlaps);
     }
     public void Finish(string run, int expected, int processed, string status)
